@@ -163,7 +163,7 @@ public sealed class WelcomeSetupDialog : Dialog<bool>
         PluginStore.SaveSettings(_settings);
     }
 
-    private static DropDown BuildLanguageDropDown(string selectedCode)
+    internal static DropDown BuildLanguageDropDown(string selectedCode)
     {
         var items = new ListItemCollection();
         var selectedIndex = 0;
@@ -178,7 +178,7 @@ public sealed class WelcomeSetupDialog : Dialog<bool>
         return new DropDown { DataStore = items, SelectedIndex = selectedIndex };
     }
 
-    private static string GetDropDownKey(DropDown dropDown, string fallback)
+    internal static string GetDropDownKey(DropDown dropDown, string fallback)
     {
         if (dropDown.SelectedValue is string keyText && !string.IsNullOrWhiteSpace(keyText))
             return keyText;

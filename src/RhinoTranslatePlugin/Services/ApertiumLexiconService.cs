@@ -54,6 +54,28 @@ namespace RhinoTranslatePlugin.Services
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
         }
 
+        public static IEnumerable<(string sourceLanguage, string targetLanguage)> GetPreferredPairs()
+        {
+            return KnownUrls.Select(x => (x.SourceLanguage, x.TargetLanguage)).Distinct();
+        }
+
+        public static Task DownloadPairAsync(
+            string sourceLanguage,
+            string targetLanguage,
+            CancellationToken cancellationToken,
+            IProgress<string> progress = null)
+        {
+            var known = KnownUrls.FirstOrDefault(x =>
+                string.Equals(x.SourceLanguage, sourceLanguage, StringComparison.OrdinalIgnoreCase) &&
+                string.Equals(x.TargetLanguage, targetLanguage, StringComparison.OrdinalIgnoreCase));
+            if (known == null)
+            {
+                throw new InvalidOperationException($"No known Apertium URL for {sourceLanguage}-{targetLanguage}.");
+            }
+
+            return ImportFromUrlAsync(sourceLanguage, targetLanguage, known.Url, cancellationToken, progress);
+        }
+
         public static bool HasInstalledPair(string sourceLanguage, string targetLanguage)
         {
             var key = $"{sourceLanguage.Trim().ToLowerInvariant()}-{targetLanguage.Trim().ToLowerInvariant()}";

@@ -58,6 +58,24 @@ namespace RhinoTranslatePlugin.Services
                     continue;
                 }
 
+                if (_settings.UseApertiumLexicon &&
+                    _settings.TranslationMode != PluginSettings.TranslationModeArgosOnly &&
+                    ApertiumLexiconService.TryTranslate(_settings.SourceLanguage, _settings.TargetLanguage, item.SourceText, out var lexiconText))
+                {
+                    item.MachineTranslation = lexiconText;
+                    item.FinalText = lexiconText;
+                    item.DictionaryHit = "Apertium lexicon";
+                    continue;
+                }
+
+                if (_settings.TranslationMode == PluginSettings.TranslationModeOpenDictOnly)
+                {
+                    item.MachineTranslation = item.SourceText;
+                    item.FinalText = item.SourceText;
+                    item.DictionaryHit = "Needs input";
+                    continue;
+                }
+
                 if (!cache.ContainsKey(item.SourceText) && pendingSeen.Add(item.SourceText))
                 {
                     pendingTexts.Add(item.SourceText);

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Eto.Drawing;
 using Eto.Forms;
+using Rhino.UI;
 using RhinoTranslatePlugin.Services;
 
 namespace RhinoTranslatePlugin.UI

@@ -65,7 +65,7 @@ public sealed class DictionaryEditorDialog : Dialog<bool>
                 return;
             }
 
-            var collected = AnnotationCollector.Collect(doc, onlyBlank: false, onlySelected: false);
+            var collected = AnnotationCollector.Collect(doc, selectedOnly: false);
             var existing = _dictionary.Entries
                 .Select(on => on.Source.Trim())
                 .Where(op => op.Length > 0)

@@ -69,9 +69,9 @@ public sealed class OpenDictPairManagerDialog : Dialog<bool>
 
     private static List<PairRow> BuildRows()
     {
-        var installed = OpenDictService.GetInstalledPairKeys();
+        var installed = ApertiumLexiconService.GetInstalledPairKeys();
         var rows = new List<PairRow>();
-        foreach (var pair in OpenDictService.GetPreferredPairs())
+        foreach (var pair in ApertiumLexiconService.GetPreferredPairs())
         {
             rows.Add(new PairRow
             {
@@ -133,7 +133,7 @@ public sealed class OpenDictPairManagerDialog : Dialog<bool>
         _ = dialog.ShowModalAsync(RhinoEtoApp.MainWindow);
         try
         {
-            await OpenDictService.DownloadPairAsync(row.Source, row.Target, default, progress).ConfigureAwait(true);
+            await ApertiumLexiconService.DownloadPairAsync(row.Source, row.Target, default, progress).ConfigureAwait(true);
             dialog.MarkCompleted($"Installed pair {row.PairKey}");
             _status.Text = $"Installed {row.PairKey}";
             RefreshRows();
@@ -154,14 +154,14 @@ public sealed class OpenDictPairManagerDialog : Dialog<bool>
             return;
         }
 
-        OpenDictService.RemovePair(row.Source, row.Target);
+        ApertiumLexiconService.RemovePair(row.Source, row.Target);
         _status.Text = $"Removed {row.PairKey}";
         RefreshRows();
     }
 
     private void RefreshRows()
     {
-        var installed = OpenDictService.GetInstalledPairKeys();
+        var installed = ApertiumLexiconService.GetInstalledPairKeys();
         foreach (var row in _rows)
         {
             row.Installed = installed.Contains(row.PairKey);

@@ -280,7 +280,8 @@ public sealed class TranslationDialog : Dialog<bool>
             await translator.TranslateAsync(_items, CancellationToken.None, progress);
 
             RefreshGrid();
-            var ownHits = _items.Count(x => string.Equals(x.DictionaryHit, "Own dictionary", StringComparison.Ordinal));
+            var ownHits = _items.Count(x => string.Equals(x.DictionaryHit, "Own dictionary", StringComparison.Ordinal)
+                                            || string.Equals(x.DictionaryHit, "Apertium lexicon", StringComparison.Ordinal));
             var argosHits = _items.Count(x => string.Equals(x.DictionaryHit, "Argos translated", StringComparison.Ordinal)
                                               || string.Equals(x.DictionaryHit, "Cached Argos translation", StringComparison.Ordinal));
             var needsInput = _items.Count(x => string.Equals(x.DictionaryHit, "Needs input", StringComparison.Ordinal));
@@ -462,21 +463,23 @@ public sealed class TranslationDialog : Dialog<bool>
 
     private void UpdateLanguageSelections()
     {
-        for (var i = 0; i < LanguageCatalog.All.Count; i++)
-        {
-            var lang = LanguageCatalog.All[i];
-            if (lang.Code == _settings.SourceLanguage)
-            {
-                _sourceLanguage.SelectedIndex = i;
-            }
-
-            if (lang.Code == _settings.TargetLanguage)
-            {
-                _targetLanguage.SelectedIndex = i;
-            }
-        }
+        var targetCode = _settings.TargetLanguage;
+        SelectLanguage(_sourceLanguage, _settings.SourceLanguage);
+        SelectLanguage(_targetLanguage, targetCode);
 
         UpdatePairAvailabilityHint();
+    }
+
+    private static void SelectLanguage(DropDown dropDown, string code)
+    {
+        var items = dropDown.DataStore as ListItemCollection;
+        for (var i = 0; i < (items?.Count ?? 0); i++)
+        {
+            if (items[i].Key == code)
+            {
+                dropDown.SelectedIndex = i;
+            }
+        }
     }
 
     private async Task LoadInstalledPairsAsync()

@@ -1,0 +1,153 @@
+// Stand-in of Eto.Forms over Windows Forms for running the plug-in on Mono.
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Swf = System.Windows.Forms;
+
+namespace Eto.Forms
+{
+    public enum MessageBoxButtons
+    {
+        OK,
+        YesNo
+    }
+
+    public enum MessageBoxType
+    {
+        Information,
+        Question
+    }
+
+    public enum MessageBoxDefaultButton
+    {
+        Default,
+        No
+    }
+
+    public enum DialogResult
+    {
+        None,
+        Ok,
+        Cancel,
+        Yes,
+        No
+    }
+
+    public class Dialog<T> : Window
+    {
+        private T _result;
+
+        public T ShowModal(Window owner)
+        {
+            EnsureSyncContext();
+            _result = default;
+            var parent = owner != null && owner.Form.Visible ? owner.Form : null;
+            Form.StartPosition = parent != null ? Swf.FormStartPosition.CenterParent : Swf.FormStartPosition.CenterScreen;
+            Form.ShowDialog(parent);
+            return _result;
+        }
+
+        public Task<T> ShowModalAsync(Window owner)
+        {
+            EnsureSyncContext();
+            var source = new TaskCompletionSource<T>();
+            SynchronizationContext.Current.Post(_ => source.TrySetResult(ShowModal(owner)), null);
+            return source.Task;
+        }
+
+        public void Close(T result)
+        {
+            _result = result;
+            Form.Close();
+        }
+    }
+
+    public static class MessageBox
+    {
+        public static DialogResult Show(Control parent, string text, string caption)
+        {
+            return Show(parent, text, caption, MessageBoxButtons.OK, MessageBoxType.Information, MessageBoxDefaultButton.Default);
+        }
+
+        public static DialogResult Show(Control parent, string text, string caption, MessageBoxButtons buttons, MessageBoxType type, MessageBoxDefaultButton defaultButton)
+        {
+            var result = Swf.MessageBox.Show(
+                parent?.ControlObject.FindForm(),
+                text,
+                caption,
+                buttons == MessageBoxButtons.YesNo ? Swf.MessageBoxButtons.YesNo : Swf.MessageBoxButtons.OK,
+                type == MessageBoxType.Question ? Swf.MessageBoxIcon.Question : Swf.MessageBoxIcon.Information,
+                buttons == MessageBoxButtons.YesNo && defaultButton == MessageBoxDefaultButton.No ? Swf.MessageBoxDefaultButton.Button2 : Swf.MessageBoxDefaultButton.Button1);
+            return FileFilter.Map(result);
+        }
+    }
+
+    public class FileFilter
+    {
+        public FileFilter(string name, params string[] extensions)
+        {
+            Pattern = name + "|" + string.Join(";", extensions.Select(x => "*" + x));
+        }
+
+        internal string Pattern { get; }
+
+        internal static DialogResult Map(Swf.DialogResult result)
+        {
+            switch (result)
+            {
+                case Swf.DialogResult.OK:
+                    return DialogResult.Ok;
+                case Swf.DialogResult.Yes:
+                    return DialogResult.Yes;
+                case Swf.DialogResult.No:
+                    return DialogResult.No;
+                case Swf.DialogResult.Cancel:
+                    return DialogResult.Cancel;
+                default:
+                    return DialogResult.None;
+            }
+        }
+
+        internal static DialogResult Run(Swf.FileDialog dialog, string title, List<FileFilter> filters, Control parent)
+        {
+            dialog.Title = title;
+            dialog.Filter = string.Join("|", filters.Select(x => x.Pattern));
+            return Map(dialog.ShowDialog(parent?.ControlObject.FindForm()));
+        }
+    }
+
+    public class OpenFileDialog
+    {
+        private readonly Swf.OpenFileDialog _dialog = new Swf.OpenFileDialog();
+
+        public string Title { get; set; }
+
+        public string FileName
+        {
+            get => _dialog.FileName;
+            set => _dialog.FileName = value;
+        }
+
+        public List<FileFilter> Filters { get; } = new List<FileFilter>();
+
+        public DialogResult ShowDialog(Control parent) => FileFilter.Run(_dialog, Title, Filters, parent);
+    }
+
+    public class SaveFileDialog
+    {
+        private readonly Swf.SaveFileDialog _dialog = new Swf.SaveFileDialog();
+
+        public string Title { get; set; }
+
+        public string FileName
+        {
+            get => _dialog.FileName;
+            set => _dialog.FileName = value;
+        }
+
+        public List<FileFilter> Filters { get; } = new List<FileFilter>();
+
+        public DialogResult ShowDialog(Control parent) => FileFilter.Run(_dialog, Title, Filters, parent);
+    }
+}
