@@ -106,7 +106,7 @@ namespace Eto.Forms
     public class Window : Panel
     {
         public Window()
-            : base(new Swf.Form { StartPosition = Swf.FormStartPosition.CenterParent })
+            : base(new Swf.Form { StartPosition = Swf.FormStartPosition.CenterScreen })
         {
             EnsureSyncContext();
             Form.Shown += (_, e) => Shown?.Invoke(this, e);

@@ -42,9 +42,7 @@ namespace Eto.Forms
         {
             EnsureSyncContext();
             _result = default;
-            var parent = owner != null && owner.Form.Visible ? owner.Form : null;
-            Form.StartPosition = parent != null ? Swf.FormStartPosition.CenterParent : Swf.FormStartPosition.CenterScreen;
-            Form.ShowDialog(parent);
+            Form.ShowDialog(owner != null && owner.Form.Visible ? owner.Form : null);
             return _result;
         }
 
@@ -72,14 +70,30 @@ namespace Eto.Forms
 
         public static DialogResult Show(Control parent, string text, string caption, MessageBoxButtons buttons, MessageBoxType type, MessageBoxDefaultButton defaultButton)
         {
+            var owner = parent?.ControlObject.FindForm();
             var result = Swf.MessageBox.Show(
-                parent?.ControlObject.FindForm(),
+                owner,
                 text,
                 caption,
                 buttons == MessageBoxButtons.YesNo ? Swf.MessageBoxButtons.YesNo : Swf.MessageBoxButtons.OK,
                 type == MessageBoxType.Question ? Swf.MessageBoxIcon.Question : Swf.MessageBoxIcon.Information,
                 buttons == MessageBoxButtons.YesNo && defaultButton == MessageBoxDefaultButton.No ? Swf.MessageBoxDefaultButton.Button2 : Swf.MessageBoxDefaultButton.Button1);
+
+            // Mono captures the mouse for a pressed control only after its focus change (which may have opened this box) returns.
+            SynchronizationContext.Current?.Post(_ => ReleaseCapture(owner), null);
             return FileFilter.Map(result);
+        }
+
+        private static void ReleaseCapture(Swf.Control control)
+        {
+            if (control != null)
+            {
+                control.Capture = false;
+                foreach (Swf.Control child in control.Controls)
+                {
+                    ReleaseCapture(child);
+                }
+            }
         }
     }
 

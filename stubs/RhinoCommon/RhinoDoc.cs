@@ -55,13 +55,7 @@ namespace Rhino
             foreach (var node in Items(root, "layers"))
             {
                 var parent = doc.Layers[doc.Layers.FindByFullPath(Text(node, "parent"), -1)];
-                var color = Text(node, "color");
-                doc.Layers.Add(new Layer
-                {
-                    Name = Text(node, "name"),
-                    ParentLayerId = parent?.Id ?? Guid.Empty,
-                    Color = color.Length > 0 ? ColorTranslator.FromHtml(color) : Color.Black
-                });
+                doc.Layers.Add(new Layer { Name = Text(node, "name"), ParentLayerId = parent?.Id ?? Guid.Empty });
             }
 
             if (doc.Layers[0] == null)
@@ -140,12 +134,7 @@ namespace Rhino
         {
             return new JsonObject
             {
-                ["layers"] = Array(Layers, x => Compact(new JsonObject
-                {
-                    ["name"] = x.Name,
-                    ["parent"] = Layers.FindId(x.ParentLayerId)?.FullPath,
-                    ["color"] = ColorTranslator.ToHtml(Color.FromArgb(x.Color.ToArgb()))
-                })),
+                ["layers"] = Array(Layers, x => Compact(new JsonObject { ["name"] = x.Name, ["parent"] = Layers.FindId(x.ParentLayerId)?.FullPath })),
                 ["blocks"] = Array(InstanceDefinitions, x => new JsonObject
                 {
                     ["name"] = x.Name,

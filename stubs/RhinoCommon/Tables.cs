@@ -76,7 +76,7 @@ namespace Rhino.DocObjects.Tables
 
         public int Add(Layer layer)
         {
-            if (string.IsNullOrWhiteSpace(layer?.Name) || NameTaken(layer.Name, layer.ParentLayerId, -1))
+            if (string.IsNullOrWhiteSpace(layer?.Name))
             {
                 return -1;
             }
@@ -93,7 +93,7 @@ namespace Rhino.DocObjects.Tables
         public bool Modify(Layer newSettings, int layerIndex, bool quiet)
         {
             var layer = this[layerIndex];
-            if (layer == null || string.IsNullOrWhiteSpace(newSettings?.Name) || NameTaken(newSettings.Name, newSettings.ParentLayerId, layerIndex))
+            if (layer == null || string.IsNullOrWhiteSpace(newSettings?.Name))
             {
                 return false;
             }
@@ -117,11 +117,6 @@ namespace Rhino.DocObjects.Tables
         public Layer FindId(Guid layerId)
         {
             return _layers.FirstOrDefault(x => x.Id == layerId);
-        }
-
-        private bool NameTaken(string name, Guid parentId, int exceptIndex)
-        {
-            return _layers.Any(x => x.Index != exceptIndex && x.ParentLayerId == parentId && string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
         }
 
         public IEnumerator<Layer> GetEnumerator() => _layers.ToList().GetEnumerator();
