@@ -2,7 +2,6 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Threading;
-using System.Threading.Tasks;
 using Eto.Drawing;
 using Swf = System.Windows.Forms;
 
@@ -37,11 +36,7 @@ namespace Eto.Forms
         public int Height
         {
             get => ControlObject.Height;
-            set
-            {
-                ControlObject.Height = value;
-                ControlObject.MinimumSize = new System.Drawing.Size(0, value);
-            }
+            set => ControlObject.Height = value;
         }
 
         public Color BackgroundColor

@@ -109,6 +109,7 @@ namespace Eto.Forms
 
                 var row = _grid.Rows[e.RowIndex];
                 _columns[e.ColumnIndex].DataCell?.Binding?.Setter?.Invoke(row.Tag, row.Cells[e.ColumnIndex].Value?.ToString() ?? string.Empty);
+                ReloadData(e.RowIndex);
             };
         }
 
@@ -140,7 +141,7 @@ namespace Eto.Forms
 
         public object SelectedItem => SelectedItems.FirstOrDefault();
 
-        public IEnumerable<object> SelectedItems => SelectedRows.Select(x => _grid.Rows[x].Tag);
+        public IEnumerable<object> SelectedItems => SelectedRows.Select(x => _grid.Rows[x].Tag).ToList();
 
         public int SelectedRow => SelectedRows.DefaultIfEmpty(-1).First();
 

@@ -218,8 +218,11 @@ namespace Rhino.DocObjects.Tables
     public class ViewTable
     {
         // Nothing is drawn here; the host lists the document again instead.
+        public static event Action Redrawn;
+
         public void Redraw()
         {
+            Redrawn?.Invoke();
         }
     }
 }

@@ -56,7 +56,7 @@ namespace RhinoHost
             _split.Panel1.Controls.Add(tabs);
             RhinoApp.WriteLine("Commands: " + string.Join(", ", _commands.Select(x => x.EnglishName).Concat(new[] { "Save [file]" })));
             ShowContents();
-            form.Activated += (_, _) => ShowContents();
+            Rhino.DocObjects.Tables.ViewTable.Redrawn += ShowContents;
             Application.Run(form);
         }
 
