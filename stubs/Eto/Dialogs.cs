@@ -122,18 +122,16 @@ namespace Eto.Forms
                     return DialogResult.None;
             }
         }
-
-        internal static DialogResult Run(Swf.FileDialog dialog, string title, List<FileFilter> filters, Control parent)
-        {
-            dialog.Title = title;
-            dialog.Filter = string.Join("|", filters.Select(x => x.Pattern));
-            return Map(dialog.ShowDialog(parent?.ControlObject.FindForm()));
-        }
     }
 
-    public class OpenFileDialog
+    public abstract class FileDialog
     {
-        private readonly Swf.OpenFileDialog _dialog = new Swf.OpenFileDialog();
+        private readonly Swf.FileDialog _dialog;
+
+        internal FileDialog(Swf.FileDialog dialog)
+        {
+            _dialog = dialog;
+        }
 
         public string Title { get; set; }
 
@@ -145,23 +143,27 @@ namespace Eto.Forms
 
         public List<FileFilter> Filters { get; } = new List<FileFilter>();
 
-        public DialogResult ShowDialog(Control parent) => FileFilter.Run(_dialog, Title, Filters, parent);
+        public DialogResult ShowDialog(Control parent)
+        {
+            _dialog.Title = Title;
+            _dialog.Filter = string.Join("|", Filters.Select(x => x.Pattern));
+            return FileFilter.Map(_dialog.ShowDialog(parent?.ControlObject.FindForm()));
+        }
     }
 
-    public class SaveFileDialog
+    public class OpenFileDialog : FileDialog
     {
-        private readonly Swf.SaveFileDialog _dialog = new Swf.SaveFileDialog();
-
-        public string Title { get; set; }
-
-        public string FileName
+        public OpenFileDialog()
+            : base(new Swf.OpenFileDialog())
         {
-            get => _dialog.FileName;
-            set => _dialog.FileName = value;
         }
+    }
 
-        public List<FileFilter> Filters { get; } = new List<FileFilter>();
-
-        public DialogResult ShowDialog(Control parent) => FileFilter.Run(_dialog, Title, Filters, parent);
+    public class SaveFileDialog : FileDialog
+    {
+        public SaveFileDialog()
+            : base(new Swf.SaveFileDialog())
+        {
+        }
     }
 }

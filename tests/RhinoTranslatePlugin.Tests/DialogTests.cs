@@ -84,9 +84,7 @@ namespace RhinoTranslatePlugin.Tests
             var targets = TestEnvironment.Descendants(form).OfType<Swf.ComboBox>().ElementAt(1);
             TestEnvironment.Pump(() => targets.Items.Count == 2);
 
-            ((Swf.LinkLabel)TestEnvironment.Find(form, x => x.Text == "Manage Settings")).GetType()
-                .GetMethod("OnClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                .Invoke(TestEnvironment.Find(form, x => x.Text == "Manage Settings"), new object[] { System.EventArgs.Empty });
+            TestEnvironment.Click(form, "Manage Settings");
             form.Close();
 
             Assert.Equal("French", targets.SelectedItem);

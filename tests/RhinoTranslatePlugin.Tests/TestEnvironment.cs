@@ -81,9 +81,18 @@ namespace RhinoTranslatePlugin.Tests
             return Descendants(root).First(match);
         }
 
+        // A button is clicked as a user would; a link (Mono's LinkLabel has no PerformClick) through its OnClick.
         public static void Click(Swf.Control root, string text)
         {
-            ((Swf.Button)Find(root, x => x is Swf.Button && x.Text == text)).PerformClick();
+            var control = Find(root, x => (x is Swf.Button || x is Swf.LinkLabel) && x.Text == text);
+            if (control is Swf.Button button)
+            {
+                button.PerformClick();
+                return;
+            }
+
+            typeof(Swf.Control).GetMethod("OnClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .Invoke(control, new object[] { EventArgs.Empty });
         }
 
         public static void SelectRow(Swf.Control form, int column, string value)

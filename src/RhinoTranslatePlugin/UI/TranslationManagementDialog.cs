@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Eto.Drawing;
@@ -203,26 +202,12 @@ public sealed class TranslationManagementDialog : Dialog<bool>
 
     private async Task<string> InstallSelectedPairAsync(IProgress<string> progress)
     {
-        var packages = await ArgosLocalSetupService.GetPackagesAsync(
+        await ArgosLocalSetupService.InstallPairAsync(
             _settings,
             _settings.SourceLanguage,
             _settings.TargetLanguage,
-            CancellationToken.None).ConfigureAwait(true);
-
-        var pair = packages.FirstOrDefault(x => x.SelectedPair);
-        if (pair == null)
-        {
-            await ArgosLocalSetupService.InstallPairAsync(
-                _settings,
-                _settings.SourceLanguage,
-                _settings.TargetLanguage,
-                CancellationToken.None,
-                progress).ConfigureAwait(true);
-        }
-        else if (!pair.Installed)
-        {
-            await ArgosLocalSetupService.InstallPackageAsync(_settings, pair.Code, CancellationToken.None, progress).ConfigureAwait(true);
-        }
+            CancellationToken.None,
+            progress).ConfigureAwait(true);
 
         return "Installed pair: " + _settings.SourceLanguage + " -> " + _settings.TargetLanguage + ".";
     }
