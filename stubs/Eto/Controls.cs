@@ -142,7 +142,22 @@ namespace Eto.Forms
         }
     }
 
-    public class Button : Control
+    // The text that a button, link, label, text box or check box shows.
+    public class TextControl : Control
+    {
+        internal TextControl(Swf.Control control)
+            : base(control)
+        {
+        }
+
+        public string Text
+        {
+            get => ControlObject.Text;
+            set => ControlObject.Text = value;
+        }
+    }
+
+    public class Button : TextControl
     {
         public Button()
             : base(new Swf.Button { AutoSize = true })
@@ -151,15 +166,9 @@ namespace Eto.Forms
         }
 
         public event EventHandler<EventArgs> Click;
-
-        public string Text
-        {
-            get => ControlObject.Text;
-            set => ControlObject.Text = value;
-        }
     }
 
-    public class LinkButton : Control
+    public class LinkButton : TextControl
     {
         public LinkButton()
             : base(new Swf.LinkLabel { AutoSize = true })
@@ -168,27 +177,15 @@ namespace Eto.Forms
         }
 
         public event EventHandler<EventArgs> Click;
-
-        public string Text
-        {
-            get => ControlObject.Text;
-            set => ControlObject.Text = value;
-        }
     }
 
-    public class Label : Control
+    public class Label : TextControl
     {
         private VerticalAlignment _verticalAlignment;
 
         public Label()
             : base(new Swf.Label { AutoSize = true })
         {
-        }
-
-        public string Text
-        {
-            get => ControlObject.Text;
-            set => ControlObject.Text = value;
         }
 
         public VerticalAlignment VerticalAlignment
@@ -204,17 +201,11 @@ namespace Eto.Forms
         }
     }
 
-    public class TextBox : Control
+    public class TextBox : TextControl
     {
         public TextBox()
             : base(new Swf.TextBox())
         {
-        }
-
-        public string Text
-        {
-            get => ControlObject.Text;
-            set => ControlObject.Text = value;
         }
     }
 
@@ -269,7 +260,7 @@ namespace Eto.Forms
         }
     }
 
-    public class CheckBox : Control
+    public class CheckBox : TextControl
     {
         private readonly Swf.CheckBox _checkBox;
 
@@ -277,12 +268,6 @@ namespace Eto.Forms
             : base(new Swf.CheckBox { AutoSize = true })
         {
             _checkBox = (Swf.CheckBox)ControlObject;
-        }
-
-        public string Text
-        {
-            get => _checkBox.Text;
-            set => _checkBox.Text = value;
         }
 
         public bool? Checked
