@@ -13,7 +13,7 @@ namespace RhinoTranslatePlugin.UI;
 
 public sealed class WelcomeSetupDialog : Dialog<bool>
 {
-    private readonly PluginSettings _settings;
+    private PluginSettings _settings;
     private readonly DropDown _sourceLanguage;
     private readonly DropDown _targetLanguage;
     private readonly Label _status;
@@ -40,7 +40,11 @@ public sealed class WelcomeSetupDialog : Dialog<bool>
         var openFullDialogButton = new Button { Text = "Open Full Setup" };
         openFullDialogButton.Click += (_, _) =>
         {
+            SaveSettings();
             new TranslationManagementDialog().ShowModal(RhinoEtoApp.MainWindow);
+            _settings = PluginStore.LoadSettings();
+            TranslationDialog.SelectLanguage(_sourceLanguage, _settings.SourceLanguage);
+            TranslationDialog.SelectLanguage(_targetLanguage, _settings.TargetLanguage);
         };
 
         var finishButton = new Button { Text = "Finish" };

@@ -95,14 +95,27 @@ namespace RhinoTranslatePlugin.Tests
         public void WelcomeSetupInstallsThePairAndFinishEndsTheFirstRunPrompt()
         {
             TestEnvironment.Reset();
-            var form = TestEnvironment.Show(new WelcomeSetupDialog());
+            var form = TestEnvironment.Show(new WelcomeSetupDialog(), popup =>
+            {
+                if (HasText(popup, "Use English pivot"))
+                {
+                    ((Swf.CheckBox)TestEnvironment.Find(popup, x => x.Text == "Use English pivot")).Checked = true;
+                    TestEnvironment.Descendants(popup).OfType<Swf.ComboBox>().ElementAt(1).SelectedItem = "French";
+                    TestEnvironment.Click(popup, "Save");
+                }
+
+                return false;
+            });
 
             TestEnvironment.Click(form, "2) Install Selected Pair");
             TestEnvironment.Pump(() => HasText(form, "Installed pair: en -> de."));
+            TestEnvironment.Click(form, "Open Full Setup");
             TestEnvironment.Click(form, "Finish");
 
             var settings = PluginStore.LoadSettings();
             Assert.True(settings.HasCompletedWelcomeSetup);
+            Assert.True(settings.UseEnglishPivotTranslation);
+            Assert.Equal("fr", settings.TargetLanguage);
             Assert.Contains(ArgosLocalSetupService.GetPackagesAsync(settings, "en", "de", CancellationToken.None).Result, x => x.SelectedPair && x.Installed);
         }
 
@@ -129,15 +142,22 @@ namespace RhinoTranslatePlugin.Tests
         [Fact]
         public void ManagementDialogSavesTheSettingsThatTranslationAndTheArgosTestRead()
         {
-            var settings = TestEnvironment.Reset();
-            TestEnvironment.InstallArgos(settings, "en_de");
+            var settings = TestEnvironment.Reset(x =>
+            {
+                x.SourceLanguage = "de";
+                x.TargetLanguage = "fr";
+            });
+            TestEnvironment.InstallArgos(settings, "de_en", "en_fr");
             var form = TestEnvironment.Show(new TranslationManagementDialog());
+            TestEnvironment.Find(form, x => x.Text == "Floor plan").Text = "Grundriss";
 
             TestEnvironment.Click(form, "Test Argos");
-            TestEnvironment.Pump(() => HasText(form, "Argos test: Grundriss"));
+            TestEnvironment.Pump(() => HasText(form, "Argos test failed: The Argos language pair de -> fr is not installed"));
+            ((Swf.CheckBox)TestEnvironment.Find(form, x => x.Text == "Use English pivot")).Checked = true;
+            TestEnvironment.Click(form, "Test Argos");
+            TestEnvironment.Pump(() => HasText(form, "Argos test: Plan d'étage"));
             var mode = TestEnvironment.Descendants(form).OfType<Swf.ComboBox>().Single(x => x.Items.Contains(PluginSettings.TranslationModeOpenDictOnly));
             mode.SelectedIndex = mode.Items.IndexOf(PluginSettings.TranslationModeOpenDictOnly);
-            ((Swf.CheckBox)TestEnvironment.Find(form, x => x.Text == "Use English pivot")).Checked = true;
             TestEnvironment.Click(form, "Save");
 
             settings = PluginStore.LoadSettings();

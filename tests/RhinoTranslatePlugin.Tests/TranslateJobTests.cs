@@ -6,7 +6,9 @@ using Rhino.DocObjects;
 using Rhino.Geometry;
 using RhinoTranslatePlugin.Models;
 using RhinoTranslatePlugin.Services;
+using RhinoTranslatePlugin.UI;
 using Xunit;
+using Swf = System.Windows.Forms;
 
 namespace RhinoTranslatePlugin.Tests
 {
@@ -100,10 +102,20 @@ namespace RhinoTranslatePlugin.Tests
 
             var error = Record.Exception(() => Translate(settings, items));
             settings.UseEnglishPivotTranslation = true;
-            Translate(settings, items);
+            PluginStore.SaveSettings(settings);
+            var doc = new RhinoDoc();
+            doc.Objects.Add(new TextEntity { PlainText = "Küche und Bad" }, new ObjectAttributes());
+            var form = TestEnvironment.Show(new TranslationDialog(doc));
+            var targets = TestEnvironment.Descendants(form).OfType<Swf.ComboBox>().ElementAt(1);
+            TestEnvironment.Pump(() => targets.Items.Contains("French"));
+            TestEnvironment.Click(form, "Collect + Translate");
+            TestEnvironment.Pump(() => TestEnvironment.Descendants(form).Any(x => x.Text.StartsWith("Translated ", System.StringComparison.Ordinal)));
+            TestEnvironment.Click(form, "Apply To Drawing");
+            form.Close();
 
             Assert.Contains("not installed", error?.Message);
-            Assert.Equal("porte", items[0].FinalText);
+            Assert.Equal(new[] { "English", "French" }, targets.Items.Cast<string>());
+            Assert.Contains(doc.Objects, x => x.Geometry is TextEntity t && t.PlainText == "Cuisine et salle de bains");
         }
 
         [Theory]
@@ -118,7 +130,8 @@ namespace RhinoTranslatePlugin.Tests
             var items = new List<TranslationItem>
             {
                 new() { SourceText = "Door ", MachineTranslation = "Tür", FinalText = " Haustür " },
-                new() { SourceText = "Window", MachineTranslation = "Fenster", FinalText = "Fenster" }
+                new() { SourceText = "Window", MachineTranslation = "Fenster", FinalText = "Fenster" },
+                new() { SourceText = "Section A", FinalText = "Section A" }
             };
 
             var saved = DictionaryOverrideService.SaveOverrides(items, "en", "de");

@@ -22,7 +22,8 @@ namespace RhinoTranslatePlugin.Services
                 var target = item.FinalText?.Trim() ?? string.Empty;
                 if (source.Length == 0
                     || target.Length == 0
-                    || string.Equals(target, item.MachineTranslation?.Trim(), StringComparison.Ordinal))
+                    || string.Equals(target, item.MachineTranslation?.Trim(), StringComparison.Ordinal)
+                    || (string.Equals(target, source, StringComparison.Ordinal) && string.IsNullOrWhiteSpace(item.MachineTranslation)))
                 {
                     continue;
                 }

@@ -219,11 +219,20 @@ public sealed class TranslationManagementDialog : Dialog<bool>
         try
         {
             var provider = new ArgosLocalTranslationProvider(_settings);
+            var pivot = _settings.UseEnglishPivotTranslation &&
+                        !string.Equals(_settings.SourceLanguage, "en", StringComparison.OrdinalIgnoreCase) &&
+                        !string.Equals(_settings.TargetLanguage, "en", StringComparison.OrdinalIgnoreCase) &&
+                        !string.Equals(_settings.SourceLanguage, _settings.TargetLanguage, StringComparison.OrdinalIgnoreCase);
             var result = await provider.TranslateWithDetailsAsync(
                 _testText.Text ?? string.Empty,
                 _settings.SourceLanguage,
-                _settings.TargetLanguage,
+                pivot ? "en" : _settings.TargetLanguage,
                 CancellationToken.None).ConfigureAwait(true);
+            if (pivot && string.IsNullOrWhiteSpace(result.Error))
+            {
+                result = await provider.TranslateWithDetailsAsync(result.TranslatedText, "en", _settings.TargetLanguage, CancellationToken.None).ConfigureAwait(true);
+            }
+
             _status.Text = string.IsNullOrWhiteSpace(result.Error)
                 ? "Argos test: " + result.TranslatedText
                 : "Argos test failed: " + result.Error;

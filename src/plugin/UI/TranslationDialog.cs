@@ -345,7 +345,7 @@ public sealed class TranslationDialog : Dialog<bool>
     private void SaveSettings()
     {
         _settings.SourceLanguage = GetDropDownKey(_sourceLanguage, "en");
-        _settings.TargetLanguage = GetDropDownKey(_targetLanguage, "de");
+        _settings.TargetLanguage = GetDropDownKey(_targetLanguage, _settings.TargetLanguage);
         _settings.UseSelectedObjectsOnly = _selectedOnly.Checked == true;
         _settings.DuplicateOnNewLayer = _duplicateOnLayer.Checked == true;
         _settings.TranslateStructureNames = _translateStructureNames.Checked == true;
@@ -470,7 +470,7 @@ public sealed class TranslationDialog : Dialog<bool>
         UpdatePairAvailabilityHint();
     }
 
-    private static void SelectLanguage(DropDown dropDown, string code)
+    internal static void SelectLanguage(DropDown dropDown, string code)
     {
         var items = dropDown.DataStore as ListItemCollection;
         for (var i = 0; i < (items?.Count ?? 0); i++)
@@ -505,10 +505,15 @@ public sealed class TranslationDialog : Dialog<bool>
         var source = GetDropDownKey(_sourceLanguage, _settings.SourceLanguage);
         var currentTarget = _settings.TargetLanguage;
 
+        var fromCodes = _settings.UseEnglishPivotTranslation
+                        && _installedArgosPairs.Any(x => string.Equals(x.FromCode, source, StringComparison.OrdinalIgnoreCase)
+                                                         && string.Equals(x.ToCode, "en", StringComparison.OrdinalIgnoreCase))
+            ? new[] { source, "en" }
+            : new[] { source };
         var availableTargets = _installedArgosPairs
-            .Where(x => string.Equals(x.FromCode, source, StringComparison.OrdinalIgnoreCase))
+            .Where(x => fromCodes.Contains(x.FromCode, StringComparer.OrdinalIgnoreCase))
             .Select(x => x.ToCode)
-            .Where(x => !string.IsNullOrWhiteSpace(x))
+            .Where(x => !string.IsNullOrWhiteSpace(x) && !string.Equals(x, source, StringComparison.OrdinalIgnoreCase))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .OrderBy(x => LanguageCatalog.GetDisplayName(x))
             .ToList();

@@ -26,8 +26,10 @@ class Translation:
     def translate(self, input_text):
         if self._pattern is None:
             return input_text
-        return self._pattern.sub(
+        output = self._pattern.sub(
             lambda m: _match_case(m.group(0), *self._words[" ".join(m.group(0).lower().split())]), input_text)
+        # A text that starts with a capital starts its translation with one, as a sentence does.
+        return output[:1].upper() + output[1:] if input_text[:1].isupper() else output
 
 
 class Language:
