@@ -141,10 +141,7 @@ namespace RhinoTranslatePlugin.Services
             IReadOnlyList<string> batch,
             CancellationToken cancellationToken)
         {
-            var needsPivot = _settings.UseEnglishPivotTranslation &&
-                             !string.Equals(_settings.SourceLanguage, "en", StringComparison.OrdinalIgnoreCase) &&
-                             !string.Equals(_settings.TargetLanguage, "en", StringComparison.OrdinalIgnoreCase) &&
-                             !string.Equals(_settings.SourceLanguage, _settings.TargetLanguage, StringComparison.OrdinalIgnoreCase);
+            var needsPivot = NeedsEnglishPivot(_settings);
 
             if (!needsPivot)
             {
@@ -166,6 +163,14 @@ namespace RhinoTranslatePlugin.Services
                 "en",
                 _settings.TargetLanguage,
                 cancellationToken).ConfigureAwait(false);
+        }
+
+        public static bool NeedsEnglishPivot(PluginSettings settings)
+        {
+            return settings.UseEnglishPivotTranslation &&
+                   !string.Equals(settings.SourceLanguage, "en", StringComparison.OrdinalIgnoreCase) &&
+                   !string.Equals(settings.TargetLanguage, "en", StringComparison.OrdinalIgnoreCase) &&
+                   !string.Equals(settings.SourceLanguage, settings.TargetLanguage, StringComparison.OrdinalIgnoreCase);
         }
 
         private static bool ShouldSkipTranslation(string text)

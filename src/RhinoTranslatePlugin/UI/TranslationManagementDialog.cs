@@ -219,10 +219,7 @@ public sealed class TranslationManagementDialog : Dialog<bool>
         try
         {
             var provider = new ArgosLocalTranslationProvider(_settings);
-            var pivot = _settings.UseEnglishPivotTranslation &&
-                        !string.Equals(_settings.SourceLanguage, "en", StringComparison.OrdinalIgnoreCase) &&
-                        !string.Equals(_settings.TargetLanguage, "en", StringComparison.OrdinalIgnoreCase) &&
-                        !string.Equals(_settings.SourceLanguage, _settings.TargetLanguage, StringComparison.OrdinalIgnoreCase);
+            var pivot = TranslationService.NeedsEnglishPivot(_settings);
             var result = await provider.TranslateWithDetailsAsync(
                 _testText.Text ?? string.Empty,
                 _settings.SourceLanguage,
