@@ -282,6 +282,11 @@ namespace Eto.Forms
         public string Key { get; set; }
 
         public string Text { get; set; }
+
+        public override string ToString()
+        {
+            return Text ?? Key ?? string.Empty;
+        }
     }
 
     public class ListItemCollection : Collection<ListItem>
@@ -331,7 +336,7 @@ namespace Eto.Forms
             get
             {
                 var index = _comboBox.SelectedIndex;
-                return _dataStore != null && index >= 0 && index < _dataStore.Count ? _dataStore[index].Key : null;
+                return _dataStore != null && index >= 0 && index < _dataStore.Count ? _dataStore[index] : null;
             }
         }
     }

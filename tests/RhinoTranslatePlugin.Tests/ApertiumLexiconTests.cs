@@ -1,10 +1,13 @@
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using RhinoTranslatePlugin.Services;
+using RhinoTranslatePlugin.UI;
 using Xunit;
 
 namespace RhinoTranslatePlugin.Tests
@@ -33,9 +36,9 @@ namespace RhinoTranslatePlugin.Tests
         }
 
         [Theory]
-        [InlineData("master", "main")]
-        [InlineData("main", "master")]
-        public void DownloadFallsBackBetweenMasterAndMainOnNotFound(string requested, string served)
+        [InlineData("master", "main", false)]
+        [InlineData("main", "master", true)]
+        public void DownloadFallsBackBetweenMasterAndMainOnNotFound(string requested, string served, bool knownUrlInDialog)
         {
             TestEnvironment.Reset();
             var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -58,7 +61,23 @@ namespace RhinoTranslatePlugin.Tests
                 }
             });
 
-            ApertiumLexiconService.ImportFromUrlAsync("en", "de", $"http://127.0.0.1:{port}/{requested}/pair.dix", CancellationToken.None).GetAwaiter().GetResult();
+            var url = $"http://127.0.0.1:{port}/{requested}/pair.dix";
+            if (knownUrlInDialog)
+            {
+                // The dialog's known URL for en-de, pointed at this machine.
+                var known = (List<KnownApertiumUrl>)ApertiumLexiconService.KnownUrls;
+                var original = known[0];
+                known[0] = new KnownApertiumUrl(original.Label, "en", "de", url);
+                var form = TestEnvironment.Show(new ApertiumManagerDialog());
+                TestEnvironment.Click(form, "Download Known URL");
+                TestEnvironment.Pump(() => TestEnvironment.Descendants(form).Any(x => x.Text == "Imported Apertium pair en-de"));
+                form.Close();
+                known[0] = original;
+            }
+            else
+            {
+                ApertiumLexiconService.ImportFromUrlAsync("en", "de", url, CancellationToken.None).GetAwaiter().GetResult();
+            }
 
             Assert.True(serving.Wait(5000));
             Assert.True(ApertiumLexiconService.TryTranslate("en", "de", "Door", out var door));

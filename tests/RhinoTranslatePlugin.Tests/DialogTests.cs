@@ -33,6 +33,9 @@ namespace RhinoTranslatePlugin.Tests
             Assert.Equal(LoadReturnCode.Success, result);
             Assert.All(new[] { "settings.json", "dictionary.json", "argos_bridge.py" }, x => Assert.True(File.Exists(Path.Combine(PluginStore.RootDirectory, x))));
             Assert.Contains(Rhino.UI.Panels.Registered, x => x.PanelType == typeof(TranslationPanel) && x.Caption == "Translation");
+            File.WriteAllText(PluginStore.SettingsPath, "{ \"SourceLanguage\": \"de\", }");
+            Assert.Equal(LoadReturnCode.ErrorShowDialog, new global::RhinoTranslatePlugin.RhinoTranslatePlugin().Load(ref error));
+            Assert.Contains("settings.json", error);
         }
 
         [Fact]
@@ -69,26 +72,43 @@ namespace RhinoTranslatePlugin.Tests
         }
 
         [Fact]
-        public void TranslationDialogShowsTheLanguagesSavedInManageSettings()
+        public void TranslationDialogShowsThePairsAndSettingsSavedInManageSettings()
         {
             var settings = TestEnvironment.Reset();
-            TestEnvironment.InstallArgos(settings, "en_de", "en_fr");
+            TestEnvironment.InstallArgos(settings, "en_de");
             var dialog = new TranslationDialog(RhinoDoc.Open(TestEnvironment.SamplePath));
+            var popups = 0;
             var form = TestEnvironment.Show(dialog, popup =>
             {
-                var target = TestEnvironment.Descendants(popup).OfType<Swf.ComboBox>().ElementAt(1);
-                target.SelectedIndex = target.Items.IndexOf("French");
+                // Manage Settings installs a pair and picks it; the setup hint link then changes the mode.
+                var combos = TestEnvironment.Descendants(popup).OfType<Swf.ComboBox>();
+                if (popups++ == 0)
+                {
+                    TestEnvironment.InstallArgos(settings, "en_fr");
+                    combos.ElementAt(1).SelectedItem = "French";
+                }
+                else
+                {
+                    combos.ElementAt(2).SelectedItem = PluginSettings.TranslationModeArgosOnly;
+                }
+
                 TestEnvironment.Click(popup, "Save");
                 return false;
             });
             var targets = TestEnvironment.Descendants(form).OfType<Swf.ComboBox>().ElementAt(1);
-            TestEnvironment.Pump(() => targets.Items.Count == 2);
+            TestEnvironment.Pump(() => targets.Items.Count == 1);
 
             TestEnvironment.Click(form, "Manage Settings");
+            TestEnvironment.Pump(() => targets.Items.Count == 2);
+            TestEnvironment.Click(form, TestEnvironment.Find(form, x => x is Swf.LinkLabel && x.Text.StartsWith("No own dictionary terms", System.StringComparison.Ordinal)).Text);
+            TestEnvironment.Click(form, "Collect + Translate");
+            TestEnvironment.Pump(() => HasText(form, "Translated "));
             form.Close();
 
             Assert.Equal("French", targets.SelectedItem);
-            Assert.Equal("fr", PluginStore.LoadSettings().TargetLanguage);
+            settings = PluginStore.LoadSettings();
+            Assert.Equal("fr", settings.TargetLanguage);
+            Assert.Equal(PluginSettings.TranslationModeArgosOnly, settings.TranslationMode);
         }
 
         [Fact]
@@ -120,16 +140,29 @@ namespace RhinoTranslatePlugin.Tests
         }
 
         [Fact]
-        public void DictionaryEditorAddsCollectsAndSaves()
+        public void DictionaryEditorAddsCollectsImportsAndSaves()
         {
             TestEnvironment.Reset();
             RhinoDoc.ActiveDoc = RhinoDoc.Open(TestEnvironment.SamplePath);
-            var form = TestEnvironment.Show(new DictionaryEditorDialog());
+            var csv = Path.Combine(PluginStore.RootDirectory, "export.csv");
+            File.WriteAllText(csv, "source,target\n\"Door, front\",\"Tür, \"\"vorne\"\"\"\n");
+            var form = TestEnvironment.Show(new DictionaryEditorDialog(), popup =>
+            {
+                // Mono's file dialog: the file name goes into its empty combo box, then Open.
+                if (HasText(popup, "Open"))
+                {
+                    TestEnvironment.Descendants(popup).OfType<Swf.ComboBox>().First(x => x.Text.Length == 0).Text = csv;
+                    TestEnvironment.Click(popup, "Open");
+                }
+
+                return false;
+            });
             var grid = TestEnvironment.Descendants(form).OfType<Swf.DataGridView>().Single();
 
             TestEnvironment.Click(form, "Add Entry");
             var added = grid.Rows.Count;
             TestEnvironment.Click(form, "Collect From Drawing");
+            TestEnvironment.Click(form, "Import CSV/TSV");
             TestEnvironment.Click(form, "Save");
 
             Assert.Equal(1, added);
@@ -137,6 +170,8 @@ namespace RhinoTranslatePlugin.Tests
             Assert.Contains(entries, x => x.Source == "Window" && x.Target == string.Empty);
             Assert.Contains(entries, x => x.Source == "Ground floor plan");
             Assert.DoesNotContain(entries, x => x.Source == "2500");
+            Assert.DoesNotContain(entries, x => x.Source == "source");
+            Assert.Contains(entries, x => x.Source == "Door, front" && x.Target == "Tür, \"vorne\"");
         }
 
         [Fact]

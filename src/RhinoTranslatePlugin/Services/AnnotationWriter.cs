@@ -203,7 +203,11 @@ namespace RhinoTranslatePlugin.Services
                 }
 
                 layer.Name = item.FinalText;
-                doc.Layers.Modify(layer, layer.Index, true);
+                if (!doc.Layers.Modify(layer, layer.Index, true))
+                {
+                    continue;
+                }
+
                 updatedCount++;
             }
 

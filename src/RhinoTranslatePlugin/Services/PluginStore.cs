@@ -85,9 +85,9 @@ namespace RhinoTranslatePlugin.Services
                 var json = File.ReadAllText(path);
                 return JsonSerializer.Deserialize<T>(json, JsonOptions) ?? fallback;
             }
-            catch
+            catch (Exception ex)
             {
-                return fallback;
+                throw new InvalidDataException($"Could not read {path}: {ex.Message}", ex);
             }
         }
 

@@ -75,7 +75,8 @@ namespace RhinoTranslatePlugin.UI
 
         private async Task DownloadKnownAsync()
         {
-            if (_knownUrls.SelectedValue is not string url || string.IsNullOrWhiteSpace(url))
+            var url = GetDropDownKey(_knownUrls, string.Empty);
+            if (string.IsNullOrWhiteSpace(url))
             {
                 _status.Text = "Select a known URL.";
                 return;

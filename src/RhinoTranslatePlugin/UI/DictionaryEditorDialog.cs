@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using Eto.Drawing;
 using Eto.Forms;
 using Rhino;
@@ -157,7 +159,8 @@ public sealed class DictionaryEditorDialog : Dialog<bool>
         var added = 0;
         var updated = 0;
 
-        foreach (var rawLine in lines)
+        var header = lines.Length > 0 && string.Equals(lines[0].Trim().Replace('\t', ','), "source,target", StringComparison.Ordinal);
+        foreach (var rawLine in lines.Skip(header ? 1 : 0))
         {
             var line = rawLine?.Trim() ?? string.Empty;
             if (line.Length == 0 || line.StartsWith("#"))
@@ -166,7 +169,7 @@ public sealed class DictionaryEditorDialog : Dialog<bool>
             }
 
             var splitChar = line.Contains('\t') ? '\t' : ',';
-            var parts = line.Split(splitChar);
+            var parts = splitChar == ',' ? SplitCsv(line) : line.Split(splitChar);
             if (parts.Length < 2)
             {
                 continue;
@@ -261,6 +264,37 @@ public sealed class DictionaryEditorDialog : Dialog<bool>
         }
 
         return $"\"{value.Replace("\"", "\"\"")}\"";
+    }
+
+    private static string[] SplitCsv(string line)
+    {
+        var parts = new List<string>();
+        var field = new StringBuilder();
+        var quoted = false;
+        for (var i = 0; i < line.Length; i++)
+        {
+            if (quoted && line[i] == '"' && i + 1 < line.Length && line[i + 1] == '"')
+            {
+                field.Append('"');
+                i++;
+            }
+            else if (line[i] == '"' && (quoted || field.Length == 0))
+            {
+                quoted = !quoted;
+            }
+            else if (line[i] == ',' && !quoted)
+            {
+                parts.Add(field.ToString());
+                field.Clear();
+            }
+            else
+            {
+                field.Append(line[i]);
+            }
+        }
+
+        parts.Add(field.ToString());
+        return parts.ToArray();
     }
 
     private static DropDown BuildLanguageDropDown(string selectedCode)

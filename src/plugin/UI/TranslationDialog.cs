@@ -74,7 +74,7 @@ public sealed class TranslationDialog : Dialog<bool>
             Text = string.Empty,
             Visible = false
         };
-        _setupHintLink.Click += (_, _) => OpenSetupForCurrentPair();
+        _setupHintLink.Click += async (_, _) => await OpenSetupForCurrentPairAsync();
         _sourceLanguage.SelectedIndexChanged += (_, _) => UpdatePairAvailabilityHint();
         _targetLanguage.SelectedIndexChanged += (_, _) => UpdatePairAvailabilityHint();
         _sourceLanguage.SelectedIndexChanged += async (_, _) => await RefreshTargetOptionsForSelectedSourceAsync();
@@ -97,12 +97,13 @@ public sealed class TranslationDialog : Dialog<bool>
         closeButton.Click += (_, _) => Close(false);
 
         var manageButton = new LinkButton { Text = "Manage Settings" };
-        manageButton.Click += (_, _) =>
+        manageButton.Click += async (_, _) =>
         {
             SaveSettings();
             var page = new TranslationManagementDialog();
             page.ShowModal(RhinoEtoApp.MainWindow);
             _settings = PluginStore.LoadSettings();
+            await LoadInstalledPairsAsync();
             UpdateLanguageSelections();
         };
 
@@ -454,11 +455,14 @@ public sealed class TranslationDialog : Dialog<bool>
         _selectedItemOriginalText = selected.FinalText ?? string.Empty;
     }
 
-    private void OpenSetupForCurrentPair()
+    private async Task OpenSetupForCurrentPairAsync()
     {
         SaveSettings();
         var page = new TranslationManagementDialog();
         page.ShowModal(RhinoEtoApp.MainWindow);
+        _settings = PluginStore.LoadSettings();
+        await LoadInstalledPairsAsync().ConfigureAwait(true);
+        UpdateLanguageSelections();
     }
 
     private void UpdateLanguageSelections()
@@ -486,7 +490,7 @@ public sealed class TranslationDialog : Dialog<bool>
     {
         try
         {
-            SaveSettings();
+            PluginStore.SaveSettings(_settings);
             var packages = await ArgosLocalSetupService.GetPackagesAsync(_settings, _settings.SourceLanguage, _settings.TargetLanguage, CancellationToken.None).ConfigureAwait(true);
             _installedArgosPairs = packages.Where(x => x.Installed).ToList();
 
@@ -555,6 +559,7 @@ public sealed class TranslationDialog : Dialog<bool>
 
         if (availableSources.Count == 0)
         {
+            SelectLanguage(_sourceLanguage, oldSource);
             return;
         }
 
