@@ -69,8 +69,8 @@ public sealed class DictionaryEditorDialog : Dialog<bool>
 
             var collected = AnnotationCollector.Collect(doc, selectedOnly: false);
             var existing = _dictionary.Entries
-                .Select(on => on.Source.Trim())
-                .Where(op => op.Length > 0)
+                .Select(x => x.Source.Trim())
+                .Where(x => x.Length > 0)
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
             var added = 0;
