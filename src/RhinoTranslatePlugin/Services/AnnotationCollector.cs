@@ -148,9 +148,6 @@ public static class AnnotationCollector
         if (rhinoObject is not InstanceObject instance)
             yield break;
 
-        var definitionIndex = instance.InstanceDefinition.Index;
-        _ = definitionIndex;
-
         foreach (var item in CollectUserStrings(instance.Attributes.GetUserStrings(), instance.Id, "BlockAttributeValue"))
             yield return item;
     }

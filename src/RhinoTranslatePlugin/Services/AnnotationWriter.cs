@@ -355,11 +355,9 @@ namespace RhinoTranslatePlugin.Services
             var layerName = $"{languageCode.ToLowerInvariant()} - {displayName}";
             var fullPath = $"{parentLayer.FullPath}::{layerName}";
             var existingIndex = doc.Layers.FindByFullPath(fullPath, -1);
-            var layerIndex = existingIndex >= 0 ? existingIndex : -1;
-
-            if (layerIndex >= 0)
+            if (existingIndex >= 0)
             {
-                return layerIndex;
+                return existingIndex;
             }
 
             var layer = new Layer
