@@ -97,15 +97,7 @@ public sealed class TranslationDialog : Dialog<bool>
         closeButton.Click += (_, _) => Close(false);
 
         var manageButton = new LinkButton { Text = "Manage Settings" };
-        manageButton.Click += async (_, _) =>
-        {
-            SaveSettings();
-            var page = new TranslationManagementDialog();
-            page.ShowModal(RhinoEtoApp.MainWindow);
-            _settings = PluginStore.LoadSettings();
-            await LoadInstalledPairsAsync();
-            UpdateLanguageSelections();
-        };
+        manageButton.Click += async (_, _) => await OpenSetupForCurrentPairAsync();
 
         var helpButton = new LinkButton { Text = "Help" };
         helpButton.Click += (_, _) => new HelpDialog().ShowModal(RhinoEtoApp.MainWindow);
